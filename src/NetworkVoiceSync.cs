@@ -32,6 +32,10 @@ namespace RussianMemeMonsterSounds
         private float nextHandshake;
         private float joinedAt;
         private string lastSettings;
+        /// <summary>
+        /// The .ogg and .wav files under Pack/audio, set before any clip is loaded.
+        /// </summary>
+        internal string[] AudioFiles = new string[0];
 
         internal NetworkVoiceSync(Plugin owner)
         {
@@ -323,6 +327,17 @@ namespace RussianMemeMonsterSounds
             active.Clear();
             beforeState.Clear();
             enabledMonsters.Clear();
+        }
+
+        /// <summary>
+        /// Warns about each audio file that the manifest doesn't name: it never plays and isn't
+        /// covered by the pack fingerprint.
+        /// </summary>
+        internal void VerifyLocalClips(Plugin owner)
+        {
+            AudioClip clip;
+            foreach (string file in AudioFiles)
+                if (!owner.TryClip(AudioClipPool.Key(file), out clip)) owner.NetworkWarning("Audio file not named in manifest.json: " + file);
         }
 
         public void Dispose()

@@ -33,6 +33,14 @@ namespace RussianMemeMonsterSounds
         /// Lets a new attack line interrupt an attack line already playing.
         /// </summary>
         public bool restart_on_attack;
+        /// <summary>
+        /// Clip paths relative to Pack/ for each category: random, notice, attack and hurt.
+        /// </summary>
+        public Dictionary<string, string[]> clips;
+        /// <summary>
+        /// Non-empty pools are padded with repeats up to this count.
+        /// </summary>
+        public int minimum_per_category;
         public SoundRule[] rules;
     }
 

@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Text;
 using BepInEx;
 using BepInEx.Configuration;
+using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -77,6 +78,7 @@ namespace RussianMemeMonsterSounds
             if (!File.Exists(manifestPath))
             {
                 Logger.LogError("Missing sound pack: " + manifestPath);
+                FinishSmokeTest(false);
                 yield break;
             }
             List<string> audioFiles;
@@ -89,7 +91,7 @@ namespace RussianMemeMonsterSounds
             // Any parse or validation error stops loading here, so Ready stays false and no sound
             // is replaced.
             try { definition = Newtonsoft.Json.JsonConvert.DeserializeObject<PackDefinition>(manifest); ValidateDefinition(definition); }
-            catch (Exception exception) { Logger.LogError("Invalid manifest.json: " + exception.Message); yield break; }
+            catch (Exception exception) { Logger.LogError("Invalid manifest.json: " + exception.Message); FinishSmokeTest(false); yield break; }
             audioFiles = new List<string>();
             string audioRoot = Path.Combine(packPath, "audio");
             if (Directory.Exists(audioRoot))
@@ -104,7 +106,7 @@ namespace RussianMemeMonsterSounds
                 foreach (string category in new[] { "random", "notice", "attack", "hurt" })
                     foreach (string clip in monster.clips[category])
                     {
-                        AudioClipPool.Add(runtime.Pools[category], clipsByKey, loadedClips, packPath, clip);
+                        if (!AudioClipPool.Add(runtime.Pools[category], clipsByKey, loadedClips, packPath, clip)) { loadFailures++; Logger.LogError("Could not load clip: " + clip); }
                     }
                 // Pads each non-empty pool with random repeats up to minimum_per_category. For
                 // example, 2 clips with a minimum of 5 adds 3 repeats, for a count of 5. Empty
@@ -303,7 +305,7 @@ namespace RussianMemeMonsterSounds
             if (Network != null) Network.Dispose();
             // Uses a snapshot, since destroying an actor may remove it from the set.
             foreach (MemeVoiceActor actor in actors.ToArray()) if (actor != null) Destroy(actor);
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(Guid);
             // Patches are removed before clips are destroyed, so no hook can play a destroyed
             // clip.
             foreach (AudioClip clip in loadedClips) if (clip != null) Destroy(clip);
