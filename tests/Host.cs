@@ -55,10 +55,11 @@ namespace Tests
         public string ManifestFile { get { return Path.Combine(Pack, "manifest.json"); } }
         public string Log { get { return log.ToString(); } }
 
-        public Enemy Enemy<T>(int viewId = 0) where T : MonoBehaviour
+        public Enemy Enemy<T>(int viewId = 0, Action<Enemy> setup = null) where T : MonoBehaviour
         {
             Enemy enemy = Game.SpawnEnemy<T>(viewId);
             spawned.Add(enemy.transform.parent.gameObject);
+            if (setup != null) setup(enemy);
             Game.Run(Game.Frame);
             return enemy;
         }

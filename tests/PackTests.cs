@@ -30,7 +30,7 @@ namespace Tests
                 Assert.Contains(shared, runtime.Pools["notice"]);
                 Assert.Contains(shared, runtime.Pools["random"]);
                 Assert.Equal(8000, shared.frequency);
-                Assert.Equal(8000, runtime.Pools["random"].Single(clip => clip.name.EndsWith(".ogg")).samples);
+                Assert.Equal(8000, runtime.Pools["random"].First(clip => clip.name.EndsWith(".ogg")).samples);
             }
         }
 

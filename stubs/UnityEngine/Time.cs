@@ -17,7 +17,8 @@ namespace UnityEngine
             deltaTime = step;
             time += step;
             realtimeSinceStartupAsDouble += step;
-            AudioSettings.dspTime += step;
+            // Sources hold their place while the listener is paused.
+            if (!AudioListener.pause) AudioSettings.dspTime += step;
             frameCount++;
         }
     }
