@@ -75,17 +75,28 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void J3_SmokeTestEndsTheProcess()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void J3_SmokeTestEndsTheProcess(bool withPack)
         {
-            var start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Example.dll") + "\" --russian-memes-smoke-test") { RedirectStandardOutput = true };
+            // Without a pack: the example's files alone, in a folder of their own.
+            string folder = AppContext.BaseDirectory;
+            if (!withPack)
+            {
+                folder = Directory.CreateTempSubdirectory().FullName;
+                foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*.*").Where(file => file.EndsWith(".dll") || file.EndsWith(".json")))
+                    File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            }
+            var start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(folder, "Example.dll") + "\" --russian-memes-smoke-test") { RedirectStandardOutput = true };
             using (Process process = Process.Start(start))
             {
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                Assert.Contains("RUSSIAN_MEMES_SMOKE_TEST PASS", output);
-                Assert.Equal(0, process.ExitCode);
+                Assert.Contains("RUSSIAN_MEMES_SMOKE_TEST " + (withPack ? "PASS" : "FAIL"), output);
+                Assert.Equal(withPack ? 0 : 1, process.ExitCode);
             }
+            if (!withPack) Directory.Delete(folder, true);
         }
 
         [Fact]
