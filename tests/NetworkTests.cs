@@ -62,8 +62,12 @@ namespace Tests
                 Assert.Equal(command.ClipKey, voice.clip.name);
                 Game.Run(0.3f);
                 Assert.Equal(0, voice.timeSamples);
+                // Busy until the scheduled line has played, though it hasn't started yet.
+                Assert.Same(voice, hunter.GetComponentInChildren<EnemyHunter>().soundNotice.Play());
+                Assert.Single(Sent(VoiceProtocol.Play));
                 Game.Run(0.1f);
                 Assert.InRange(voice.timeSamples, 1, 8000);
+                Assert.True(voice.isPlaying);
                 AudioSource own = unviewed.soundAttack.Play();
                 Assert.Same(unviewed.soundAttack.Source, own);
                 // State every 3 s, and at once on a change.

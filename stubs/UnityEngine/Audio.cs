@@ -62,11 +62,11 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// True from Play or PlayScheduled until the clip's remaining samples have played.
+        /// True from the (scheduled) start until the clip's remaining samples have played.
         /// </summary>
         public bool isPlaying
         {
-            get { return playing && clip != null && (loop || AudioSettings.dspTime < startDsp + (double)(clip.samples - startSample) / clip.frequency); }
+            get { return playing && clip != null && AudioSettings.dspTime >= startDsp && (loop || AudioSettings.dspTime < startDsp + (double)(clip.samples - startSample) / clip.frequency); }
         }
 
         public void Play() { PlayScheduled(AudioSettings.dspTime); }
