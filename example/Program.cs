@@ -97,7 +97,8 @@ namespace Example
             Game.Run(2f);
             gnome.CurrentState = EnemyState.Chase;
             Game.Run(Game.Frame);
-            Console.WriteLine("gnome chase -> " + gnome.CenterTransform.GetComponentInChildren<AudioSource>().clip.name);
+            AudioSource gnomeVoice = gnome.CenterTransform.GetComponentInChildren<AudioSource>();
+            Console.WriteLine("gnome chase -> " + (gnomeVoice.isPlaying ? gnomeVoice.clip.name : "silence"));
             UnityEngine.Object.Destroy(plugin.gameObject);
             return 0;
         }
