@@ -19,6 +19,10 @@ namespace Tests
     /// </summary>
     public sealed class Host : IDisposable
     {
+        /// <summary>
+        /// Settings with no timed random lines, for tests that watch one line at a time.
+        /// </summary>
+        public const string Quiet = "[Random]\nEnabled = false\n";
         public static readonly string ConfigFile = Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg");
         public readonly string Pack = Path.Combine(Path.GetTempPath(), "memes-" + Guid.NewGuid().ToString("N"), "Pack");
         public readonly Plugin Plugin;
@@ -71,6 +75,8 @@ namespace Tests
             Game.Run(Game.Frame);
             return item;
         }
+
+        public static EnemyHunter Hunter(Enemy enemy) { return enemy.GetComponentInChildren<EnemyHunter>(); }
 
         /// <summary>
         /// The voice the plugin gave to the object under root.

@@ -12,7 +12,6 @@ namespace Tests
 {
     public class NetworkTests
     {
-        private const string Quiet = "[Random]\nEnabled = false\n";
         private static readonly string OtherPack = new string('0', 64);
 
         private static void JoinRoom(bool master)
@@ -45,14 +44,14 @@ namespace Tests
         [Fact]
         public void J12_HostSharesEachLine()
         {
-            using (var host = new Host(config: Quiet))
+            using (var host = new Host(config: Host.Quiet))
             {
                 JoinRoom(true);
                 Enemy hunter = host.Enemy<EnemyHunter>(7);
                 EnemyGnome unviewed = host.Enemy<EnemyGnome>().GetComponentInChildren<EnemyGnome>();
                 Assert.Single(Sent(VoiceProtocol.State));
                 int now = PhotonNetwork.ServerTimestamp;
-                AudioSource voice = hunter.GetComponentInChildren<EnemyHunter>().soundNotice.Play();
+                AudioSource voice = Host.Hunter(hunter).soundNotice.Play();
                 SentEvent play = Sent(VoiceProtocol.Play).Single();
                 Assert.True(VoiceProtocol.TryCommand(play.Content, out VoiceCommand command, out int session, out string pack));
                 Assert.Equal((7, "hunter", "notice", "RussianMemes/hunter/notice1.wav", 1, now + 350), (command.ViewId, command.MonsterId, command.Category, command.ClipKey, command.Sequence, command.StartTimestamp));
@@ -63,7 +62,7 @@ namespace Tests
                 Game.Run(0.3f);
                 Assert.Equal(0, voice.timeSamples);
                 // Busy until the scheduled line has played, though it hasn't started yet.
-                Assert.Same(voice, hunter.GetComponentInChildren<EnemyHunter>().soundNotice.Play());
+                Assert.Same(voice, Host.Hunter(hunter).soundNotice.Play());
                 Assert.Single(Sent(VoiceProtocol.Play));
                 Game.Run(0.1f);
                 Assert.InRange(voice.timeSamples, 1, 8000);
@@ -78,7 +77,7 @@ namespace Tests
                 Game.Run(Game.Frame);
                 Assert.Equal(5, ((object[])Sent(VoiceProtocol.State)[1].Content)[5]);
                 // A Hello gets state, and the live line only when the packs match; a finished line is dropped.
-                hunter.GetComponentInChildren<EnemyHunter>().soundHurt.Play();
+                Host.Hunter(hunter).soundHurt.Play();
                 PhotonNetwork.SentEvents.Clear();
                 Hello(2, OtherPack);
                 Hello(2, host.Plugin.PackFingerprint);
@@ -89,7 +88,7 @@ namespace Tests
                 Hello(2, host.Plugin.PackFingerprint);
                 Assert.Empty(Sent(VoiceProtocol.Play));
                 // A voiced enemy that despawns sends one Stop.
-                hunter.GetComponentInChildren<EnemyHunter>().soundShoot.Play();
+                Host.Hunter(hunter).soundShoot.Play();
                 hunter.GetComponentInParent<EnemyParent>().Spawned = false;
                 Game.Run(0.2f);
                 Assert.True(VoiceProtocol.TryCommand(Sent(VoiceProtocol.Stop).Single().Content, out command, out session, out pack));
@@ -100,12 +99,12 @@ namespace Tests
         [Fact]
         public void J13_ClientPlaysTheHostsLines()
         {
-            using (var host = new Host(config: Quiet))
+            using (var host = new Host(config: Host.Quiet))
             {
                 string pack = host.Plugin.PackFingerprint;
                 JoinRoom(false);
                 Enemy hunter = host.Enemy<EnemyHunter>(7);
-                EnemyHunter sounds = hunter.GetComponentInChildren<EnemyHunter>();
+                EnemyHunter sounds = Host.Hunter(hunter);
                 AudioSource voice = Host.Voice(hunter), own = sounds.soundShoot.Play();
                 Assert.Same(sounds.soundShoot.Source, own);
                 Assert.Equal(ReceiverGroup.MasterClient, Sent(VoiceProtocol.Hello).Single().Options.Receivers);
@@ -150,7 +149,7 @@ namespace Tests
         [Fact]
         public void J13_ClientWaitsForTheHost()
         {
-            using (var host = new Host(config: Quiet))
+            using (var host = new Host(config: Host.Quiet))
             {
                 JoinRoom(false);
                 Game.Run(12.5f);

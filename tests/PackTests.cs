@@ -68,7 +68,7 @@ namespace Tests
                 Assert.False(host.Plugin.Ready);
                 Assert.Contains("[Error  :", host.Log);
                 Assert.Contains(error, host.Log);
-                Sound sound = host.Enemy<EnemyHunter>().GetComponentInChildren<EnemyHunter>().soundShoot;
+                Sound sound = Host.Hunter(host.Enemy<EnemyHunter>()).soundShoot;
                 UnityEngine.AudioSource played = sound.Play();
                 Assert.Same(sound.Source, played);
                 Assert.True(sound.Source.isPlaying);

@@ -15,9 +15,6 @@ namespace Tests
 {
     public class VoiceTests
     {
-        private const string Quiet = "[Random]\nEnabled = false\n";
-
-        private static EnemyHunter Hunter(Enemy enemy) { return enemy.GetComponentInChildren<EnemyHunter>(); }
 
         [Fact]
         public void J4_GivesAnEnemyOneVoice()
@@ -25,16 +22,16 @@ namespace Tests
             using (var host = new Host(json => ((JArray)json["monsters"][0]["rules"][0]["fields"]).Add("soundMissing")))
             {
                 Enemy hunter = host.Enemy<EnemyHunter>(), stranger = host.Enemy<EnemyHealth>();
-                Enemy copy = host.Enemy<EnemyHunter>(setup: enemy => Hunter(enemy).soundHurt = Hunter(hunter).soundHurt);
+                Enemy copy = host.Enemy<EnemyHunter>(setup: enemy => Host.Hunter(enemy).soundHurt = Host.Hunter(hunter).soundHurt);
                 Assert.Same(hunter.CenterTransform, Host.Voice(hunter).transform.parent);
-                Assert.Equal(new[] { "soundNotice", "soundShoot", "soundHurt", "soundHumLoop" }.Select(field => (Sound)typeof(EnemyHunter).GetField(field).GetValue(Hunter(hunter))), hunter.GetComponent<MemeVoiceActor>().Bindings);
+                Assert.Equal(new[] { "soundNotice", "soundShoot", "soundHurt", "soundHumLoop" }.Select(field => (Sound)typeof(EnemyHunter).GetField(field).GetValue(Host.Hunter(hunter))), hunter.GetComponent<MemeVoiceActor>().Bindings);
                 typeof(Enemy).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(hunter, null);
                 Assert.Single(hunter.GetComponentsInChildren<MemeVoiceActor>(true));
                 Assert.Single(hunter.GetComponentsInChildren<AudioSource>(true));
                 Assert.Null(stranger.GetComponent<MemeVoiceActor>());
                 Assert.Contains("Unbound sound: EnemyHunter.soundMissing", host.Log);
                 Assert.Contains("Shared Sound instance between enemies: EnemyHunter.soundHurt", host.Log);
-                Assert.DoesNotContain(Hunter(hunter).soundHurt, copy.GetComponent<MemeVoiceActor>().Bindings);
+                Assert.DoesNotContain(Host.Hunter(hunter).soundHurt, copy.GetComponent<MemeVoiceActor>().Bindings);
             }
         }
 
@@ -54,15 +51,15 @@ namespace Tests
         [Fact]
         public void J6_ReplacesOneShotSounds()
         {
-            using (var host = new Host(config: Quiet))
+            using (var host = new Host(config: Host.Quiet))
             {
                 Enemy hunter = host.Enemy<EnemyHunter>();
                 EnemyGnome gnome = host.Enemy<EnemyGnome>().GetComponentInChildren<EnemyGnome>();
-                AudioSource voice = Hunter(hunter).soundShoot.Play();
+                AudioSource voice = Host.Hunter(hunter).soundShoot.Play();
                 Assert.Same(Host.Voice(hunter), voice);
                 Assert.StartsWith("RussianMemes/hunter/attack", voice.clip.name);
                 Assert.True(voice.isPlaying);
-                Assert.Null(Hunter(hunter).soundShoot.Source);
+                Assert.Null(Host.Hunter(hunter).soundShoot.Source);
                 // No notice or attack clips: random ones stand in. No hurt clips: the game's sound.
                 Assert.StartsWith("RussianMemes/gnome/random", gnome.soundAttack.Play().clip.name);
                 AudioSource own = gnome.soundHurt.Play();
@@ -71,8 +68,8 @@ namespace Tests
                 foreach (Action<bool> on in new Action<bool>[] { value => host.Plugin.ModEnabled.Value = value, value => hunter.GetComponent<MemeVoiceActor>().Runtime.Enabled.Value = value, value => host.Plugin.ReplaceActions.Value = value })
                 {
                     on(false);
-                    own = Hunter(hunter).soundHurt.Play();
-                    Assert.Same(Hunter(hunter).soundHurt.Source, own);
+                    own = Host.Hunter(hunter).soundHurt.Play();
+                    Assert.Same(Host.Hunter(hunter).soundHurt.Source, own);
                     on(true);
                 }
             }
@@ -81,9 +78,9 @@ namespace Tests
         [Fact]
         public void Trigger_KeepsPriorityAndAvoidsRepeats()
         {
-            using (var host = new Host(config: Quiet))
+            using (var host = new Host(config: Host.Quiet))
             {
-                EnemyHunter hunter = Hunter(host.Enemy<EnemyHunter>());
+                EnemyHunter hunter = Host.Hunter(host.Enemy<EnemyHunter>());
                 AudioSource voice = hunter.soundShoot.Play();
                 string attack = voice.clip.name;
                 Game.Run(Game.Frame * 2);
@@ -112,10 +109,10 @@ namespace Tests
         [Fact]
         public void J7_ReplacesLoopSounds()
         {
-            using (var host = new Host(config: Quiet + "[Timing]\nAmbientGapSeconds = 0\n"))
+            using (var host = new Host(config: Host.Quiet + "[Timing]\nAmbientGapSeconds = 0\n"))
             {
                 Enemy hunter = host.Enemy<EnemyHunter>();
-                Sound loop = Hunter(hunter).soundHumLoop;
+                Sound loop = Host.Hunter(hunter).soundHumLoop;
                 AudioSource voice = Host.Voice(hunter);
                 loop.PlayLoop(true, 1f, 1f);
                 Assert.True(loop.Source.isPlaying);
@@ -134,7 +131,7 @@ namespace Tests
         [Fact]
         public void J8_SaysANoticeLineOnAggro()
         {
-            using (var host = new Host(config: Quiet))
+            using (var host = new Host(config: Host.Quiet))
             {
                 Enemy hunter = host.Enemy<EnemyHunter>();
                 AudioSource voice = Host.Voice(hunter);
@@ -191,11 +188,11 @@ namespace Tests
         [Fact]
         public void J10_FallsSilentAndResumes()
         {
-            using (var host = new Host(config: Quiet))
+            using (var host = new Host(config: Host.Quiet))
             {
                 Enemy hunter = host.Enemy<EnemyHunter>();
                 MemeVoiceActor actor = hunter.GetComponent<MemeVoiceActor>();
-                Sound notice = Hunter(hunter).soundNotice;
+                Sound notice = Host.Hunter(hunter).soundNotice;
                 AudioSource voice = Host.Voice(hunter);
                 foreach (Action<bool> off in new Action<bool>[] { value => hunter.GetComponentInParent<EnemyParent>().Spawned = !value, value => hunter.GetComponent<EnemyHealth>().dead = value, value => actor.enabled = !value, value => actor.Runtime.Enabled.Value = !value })
                 {
@@ -221,14 +218,14 @@ namespace Tests
         [Fact]
         public void J11_SettingsReachTheVoice()
         {
-            using (var host = new Host(config: Quiet + "[Audio]\nVolume = 5\nMinDistance = 3\nMaxDistance = 0.5\n[Debug]\nVerboseLogging = true\n[Monster.hunter]\nVolume = 0.5\n"))
+            using (var host = new Host(config: Host.Quiet + "[Audio]\nVolume = 5\nMinDistance = 3\nMaxDistance = 0.5\n[Debug]\nVerboseLogging = true\n[Monster.hunter]\nVolume = 0.5\n"))
             {
                 Assert.Equal(1f, host.Plugin.Volume.Value);
                 Assert.Equal(1f, host.Plugin.MaxDistance.Value);
                 var group = new AudioMixerGroup();
                 AudioManager manager = new GameObject("AudioManager").AddComponent<AudioManager>();
                 manager.SoundMasterGroup = group;
-                AudioSource voice = Hunter(host.Enemy<EnemyHunter>()).soundNotice.Play();
+                AudioSource voice = Host.Hunter(host.Enemy<EnemyHunter>()).soundNotice.Play();
                 Assert.Equal(0.5f, voice.volume);
                 Assert.Equal(3f, voice.minDistance);
                 Assert.Equal(3.1f, voice.maxDistance, 3);
@@ -251,7 +248,7 @@ namespace Tests
             using (var host = new Host())
             {
                 Enemy hunter = host.Enemy<EnemyHunter>();
-                Sound shoot = Hunter(hunter).soundShoot;
+                Sound shoot = Host.Hunter(hunter).soundShoot;
                 AudioClip clip = shoot.Play().clip;
                 UnityEngine.Object.Destroy(host.Plugin.gameObject);
                 Assert.Null(hunter.GetComponent<MemeVoiceActor>());
