@@ -158,14 +158,14 @@ namespace RussianMemeMonsterSounds
         {
             if (!Online || IsAuthority || !plugin.Ready) return;
             // Hello is kind 0 with session 0; the host answers it with SendState.
-            object[] data = { "dorlaza.russianmememonstersounds/voice", 1, (byte)0, 0, plugin.PackFingerprint };
+            object[] data = { VoiceProtocol.Marker, VoiceProtocol.ProtocolVersion, VoiceProtocol.Hello, 0, plugin.PackFingerprint };
             Send(data, new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient });
         }
 
         private void SendState(int[] targets)
         {
             // State is kind 1 with exactly 7 elements; OnEvent rejects any other length.
-            object[] data = { "dorlaza.russianmememonstersounds/voice", 1, (byte)1, session, plugin.PackFingerprint, Flags, EnabledIds() };
+            object[] data = { VoiceProtocol.Marker, VoiceProtocol.ProtocolVersion, VoiceProtocol.State, session, plugin.PackFingerprint, Flags, EnabledIds() };
             RaiseEventOptions options = targets == null ? new RaiseEventOptions { Receivers = ReceiverGroup.Others } : new RaiseEventOptions { TargetActors = targets };
             Send(data, options);
         }
@@ -173,7 +173,7 @@ namespace RussianMemeMonsterSounds
         private bool Send(object[] data, RaiseEventOptions options)
         {
             // The event code must match the filter in OnEvent.
-            return PhotonNetwork.RaiseEvent((byte)188, data, options, SendOptions.SendReliable);
+            return PhotonNetwork.RaiseEvent(VoiceProtocol.EventCode, data, options, SendOptions.SendReliable);
         }
 
         internal bool Publish(MemeVoiceActor actor, AudioClip clip, string category)
@@ -223,14 +223,14 @@ namespace RussianMemeMonsterSounds
 
         public void OnEvent(EventData photonEvent)
         {
-            if (photonEvent.Code != 188 || !Online || !plugin.Ready) return;
+            if (photonEvent.Code != VoiceProtocol.EventCode || !Online || !plugin.Ready) return;
             RefreshContext();
             object[] data;
             byte kind;
             int incomingSession;
             string fingerprint;
             if (!VoiceProtocol.TryHeader(photonEvent.CustomData, out data, out kind, out incomingSession, out fingerprint)) return;
-            if (kind == 0)
+            if (kind == VoiceProtocol.Hello)
             {
                 // Only the host answers hellos. It always sends state, but replays live commands
                 // only when the packs match.
@@ -255,7 +255,7 @@ namespace RussianMemeMonsterSounds
                 plugin.ResetNetworkVoices();
                 return;
             }
-            if (kind == 1)
+            if (kind == VoiceProtocol.State)
             {
                 // A string is also IEnumerable, so it is excluded explicitly.
                 if (data.Length != 7 || !(data[5] is int) || !(data[6] is System.Collections.IEnumerable) || data[6] is string) return;
