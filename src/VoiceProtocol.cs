@@ -22,14 +22,14 @@ namespace RussianMemeMonsterSounds {
     internal static object[] Encode(VoiceCommand command, int session, string pack) { return new object[]{Marker,ProtocolVersion,command.Stop?Stop:Play,session,pack,command.ViewId,command.MonsterId,command.Category,command.ClipKey,command.Sequence,command.StartTimestamp}; }
 
     internal static bool TryCommand(object content, out VoiceCommand command, out int session, out string pack) {
-      command=null; object[] d; byte k;
-      if(!TryHeader(content,out d,out k,out session,out pack) || (k!=Play && k!=Stop) || d.Length!=11 || !(d[5] is int) || (int)d[5]<=0 || !(d[6] is string) || !(d[7] is string) || !(d[8] is string) || !(d[9] is int) || (int)d[9]<=0 || !(d[10] is int)) return false;
-      var id=(string)d[6]; var category=(string)d[7]; var clip=(string)d[8];
+      command=null; object[] data; byte kind;
+      if(!TryHeader(content,out data,out kind,out session,out pack) || (kind!=Play && kind!=Stop) || data.Length!=11 || !(data[5] is int) || (int)data[5]<=0 || !(data[6] is string) || !(data[7] is string) || !(data[8] is string) || !(data[9] is int) || (int)data[9]<=0 || !(data[10] is int)) return false;
+      var id=(string)data[6]; var category=(string)data[7]; var clip=(string)data[8];
       if(id.Length==0 || id.Length>48) return false;
       // A Play clip must sit under its own monster's folder. Stop skips the category and clip
       // checks.
-      if(k==Play && (!(category=="random" || category=="notice" || category=="attack" || category=="hurt") || clip.Length>240 || !clip.StartsWith("RussianMemes/"+id+"/", StringComparison.Ordinal))) return false;
-      command=new VoiceCommand{ViewId=(int)d[5],MonsterId=id,Category=category,ClipKey=clip,Sequence=(int)d[9],StartTimestamp=(int)d[10],Stop=k==Stop}; return true;
+      if(kind==Play && (!(category=="random" || category=="notice" || category=="attack" || category=="hurt") || clip.Length>240 || !clip.StartsWith("RussianMemes/"+id+"/", StringComparison.Ordinal))) return false;
+      command=new VoiceCommand{ViewId=(int)data[5],MonsterId=id,Category=category,ClipKey=clip,Sequence=(int)data[9],StartTimestamp=(int)data[10],Stop=kind==Stop}; return true;
     }
 
     /// <summary>
