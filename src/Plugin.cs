@@ -254,13 +254,11 @@ namespace RussianMemeMonsterSounds
         private bool CanHandle(Sound sound, out SoundBinding binding)
         {
             binding = null;
-            string category;
             // Rejects unbound sounds, missing or unavailable actors, and a disabled mod.
             if (!Ready || !ModEnabled.Value || !bindings.TryGetValue(sound, out binding) || binding.Actor == null || !binding.Actor.Available) return false;
-            category = binding.Category;
             // GetPool lets notice and attack fall back to random lines, so those categories can
             // still be replaced with no clips of their own.
-            return Network.CanReplace(binding.Actor, category) && binding.Actor.Runtime.GetPool(category).Count > 0;
+            return Network.CanReplace(binding.Actor, binding.Category) && binding.Actor.Runtime.GetPool(binding.Category).Count > 0;
         }
 
         internal void Unregister(MemeVoiceActor actor)
