@@ -32,8 +32,8 @@ namespace Tests
             PhotonNetwork.Receive(new EventData { Code = VoiceProtocol.EventCode, Sender = sender, CustomData = data });
         }
 
-        private static void Hello(int sender, string pack) { Receive(sender, VoiceProtocol.Marker, 1, VoiceProtocol.Hello, 0, pack); }
-        private static void State(int session, string pack, int flags) { Receive(1, VoiceProtocol.Marker, 1, VoiceProtocol.State, session, pack, flags, new[] { "hunter", "gnome" }); }
+        private static void Hello(int sender, string pack) { Receive(sender, VoiceProtocol.Marker, VoiceProtocol.ProtocolVersion, VoiceProtocol.Hello, 0, pack); }
+        private static void State(int session, string pack, int flags) { Receive(1, VoiceProtocol.Marker, VoiceProtocol.ProtocolVersion, VoiceProtocol.State, session, pack, flags, new[] { "hunter", "gnome" }); }
 
         private static void Command(int sender, int session, string pack, int view, string id, string clip, int sequence, bool stop = false)
         {
@@ -42,7 +42,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J12_HostSharesEachLine()
+        public void HostSharesEachLine()
         {
             using (var host = new Host(config: Host.Quiet))
             {
@@ -97,7 +97,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J13_ClientPlaysTheHostsLines()
+        public void ClientPlaysTheHostsLines()
         {
             using (var host = new Host(config: Host.Quiet))
             {
@@ -147,7 +147,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J13_ClientWaitsForTheHost()
+        public void ClientWaitsForTheHost()
         {
             using (var host = new Host(config: Host.Quiet))
             {
@@ -184,7 +184,7 @@ namespace Tests
                 spoil(command);
                 Assert.False(VoiceProtocol.TryCommand(VoiceProtocol.Encode(command, 3, pack), out back, out session, out fingerprint));
             }
-            Assert.True(VoiceProtocol.TryHeader(new object[] { VoiceProtocol.Marker, 1, VoiceProtocol.Hello, 0, pack }, out object[] data, out byte kind, out session, out fingerprint));
+            Assert.True(VoiceProtocol.TryHeader(new object[] { VoiceProtocol.Marker, VoiceProtocol.ProtocolVersion, VoiceProtocol.Hello, 0, pack }, out object[] data, out byte kind, out session, out fingerprint));
             Assert.False(VoiceProtocol.TryHeader(new object[] { VoiceProtocol.Marker, 2, VoiceProtocol.Hello, 0, pack }, out data, out kind, out session, out fingerprint));
             Assert.False(VoiceProtocol.TryHeader(new object[] { VoiceProtocol.Marker, 1, (byte)4, 3, pack }, out data, out kind, out session, out fingerprint));
             Assert.False(VoiceProtocol.TryHeader(new object[] { "other", 1, VoiceProtocol.Hello, 0, pack }, out data, out kind, out session, out fingerprint));

@@ -14,7 +14,7 @@ namespace Tests
     public class PackTests
     {
         [Fact]
-        public void J1_LoadsTheShippedPack()
+        public void LoadsTheShippedPack()
         {
             // hunter's notice also names a random clip: it is loaded once and shared by key.
             using (var host = new Host(json => ((JArray)json["monsters"][0]["clips"]["notice"]).Add("audio/hunter/random1.wav")))
@@ -43,7 +43,7 @@ namespace Tests
         [InlineData("enemy_components=", "Invalid manifest.json")]
         [InlineData("category=scream", "Invalid manifest.json")]
         [InlineData("broken clip", "Could not load clip: audio/hunter/hurt1.wav")]
-        public void J2_RefusesABadPack(string fault, string error)
+        public void RefusesABadPack(string fault, string error)
         {
             Action<string> pack = dir =>
             {
@@ -78,7 +78,7 @@ namespace Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void J3_SmokeTestEndsTheProcess(bool withPack)
+        public void SmokeTestEndsTheProcess(bool withPack)
         {
             // Without a pack: the example's files alone, in a folder of their own.
             string folder = AppContext.BaseDirectory;
@@ -100,7 +100,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J14_ReportsAnAudioFileTheManifestDoesNotName()
+        public void ReportsAnAudioFileTheManifestDoesNotName()
         {
             using (var host = new Host(pack: dir => File.Copy(Path.Combine(dir, "audio", "hunter", "hurt1.wav"), Path.Combine(dir, "audio", "hunter", "extra.wav"))))
             {

@@ -17,7 +17,7 @@ namespace Tests
     {
 
         [Fact]
-        public void J4_GivesAnEnemyOneVoice()
+        public void GivesAnEnemyOneVoice()
         {
             using (var host = new Host(json => ((JArray)json["monsters"][0]["rules"][0]["fields"]).Add("soundMissing")))
             {
@@ -36,7 +36,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J5_GivesShopKeepersAndGunsAVoice()
+        public void GivesShopKeepersAndGunsAVoice()
         {
             using (var host = new Host())
             {
@@ -49,7 +49,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J6_ReplacesOneShotSounds()
+        public void ReplacesOneShotSounds()
         {
             using (var host = new Host(config: Host.Quiet))
             {
@@ -107,7 +107,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J7_ReplacesLoopSounds()
+        public void ReplacesLoopSounds()
         {
             using (var host = new Host(config: Host.Quiet + "[Timing]\nAmbientGapSeconds = 0\n"))
             {
@@ -129,7 +129,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J8_SaysANoticeLineOnAggro()
+        public void SaysANoticeLineOnAggro()
         {
             using (var host = new Host(config: Host.Quiet))
             {
@@ -147,7 +147,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J9_SaysRandomLinesOnTime()
+        public void SaysRandomLinesOnTime()
         {
             // The bounds may come in either order.
             using (var host = new Host(config: "[Random]\nMinIntervalSeconds = 2\nMaxIntervalSeconds = 1\n[Timing]\nAmbientGapSeconds = 3\n"))
@@ -172,7 +172,7 @@ namespace Tests
         [Theory]
         [InlineData("[Random]\nEnabled = false\n")]
         [InlineData("[Monster.hunter]\nRandomLines = false\n")]
-        public void J9_RandomLinesSwitchOff(string config)
+        public void RandomLinesSwitchOff(string config)
         {
             using (var host = new Host(config: "[Random]\nMinIntervalSeconds = 1\nMaxIntervalSeconds = 1\n" + config))
             {
@@ -186,7 +186,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J10_FallsSilentAndResumes()
+        public void FallsSilentAndResumes()
         {
             using (var host = new Host(config: Host.Quiet))
             {
@@ -216,7 +216,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J11_SettingsReachTheVoice()
+        public void SettingsReachTheVoice()
         {
             using (var host = new Host(config: Host.Quiet + "[Audio]\nVolume = 5\nMinDistance = 3\nMaxDistance = 0.5\n[Debug]\nVerboseLogging = true\n[Monster.hunter]\nVolume = 0.5\n"))
             {
@@ -243,7 +243,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J15_UnloadsEverything()
+        public void UnloadsEverything()
         {
             using (var host = new Host())
             {
